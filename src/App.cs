@@ -1,0 +1,9 @@
+using DorriRo;
+using System.Windows;
+
+namespace DorriRo 
+{
+    public partial class App : Application
+    {
+    }
+}
