@@ -142,10 +142,12 @@ namespace DorriRo
             var webView = new WebView2 { DefaultBackgroundColor = System.Drawing.Color.FromArgb(255, 13, 17, 23) };
             var tabHeader = new TabItem { Header = "Новая вкладка" };
             var tab = new BrowserTab(tabHeader, webView, url);
-            // The tab is registered and its header shown before the await, so it appears in the
-            // strip while the environment starts.
+            // The tab is registered, selected and its WebView hosted before the await, so it
+            // appears while the environment starts: a WPF WebView2 initializes only once it has a
+            // window handle.
             _tabs.Add(tab);
             Tabs.Items.Add(tabHeader);
+            Tabs.SelectedItem = tabHeader;
 
             // CoreWebView2 exists only after this await. Configuration must follow it, and Source
             // is set last so all handlers are attached before the first navigation.
@@ -153,7 +155,6 @@ namespace DorriRo
             await webView.EnsureCoreWebView2Async(env);
 
             ConfigureCoreWebView2(tab);
-            Tabs.SelectedItem = tabHeader;
             ShowTab(tab);
             webView.Source = new Uri(url);
         }
