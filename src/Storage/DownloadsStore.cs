@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -58,7 +59,7 @@ namespace DorriRo.Storage
         /// </summary>
         public DownloadEntry Find(string id) => _entries.Find(d => d.Id == id);
 
-        private void Update(string id, System.Func<DownloadEntry, DownloadEntry> change)
+        private void Update(string id, Func<DownloadEntry, DownloadEntry> change)
         {
             int index = _entries.FindIndex(d => d.Id == id);
             // An id that was removed meanwhile (a cancelled save) is ignored.
