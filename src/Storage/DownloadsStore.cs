@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace DorriRo.Storage
@@ -14,20 +13,13 @@ namespace DorriRo.Storage
     /// <summary>
     /// Загрузки, сохраняемые в downloads.json при каждом изменении. Записи ищутся по Id.
     /// </summary>
-    public class DownloadsStore
+    public class DownloadsStore : JsonListStore<DownloadEntry>
     {
-        private const string FileName = "downloads.json";
-        private readonly List<DownloadEntry> _entries;
-
-        private DownloadsStore(List<DownloadEntry> entries) => _entries = entries;
-
-        public static DownloadsStore Load() => new(JsonFile.Read<List<DownloadEntry>>(FileName));
-
-        public void Add(DownloadEntry entry)
+        private DownloadsStore() : base("downloads.json")
         {
-            _entries.Add(entry);
-            JsonFile.Write(FileName, _entries);
         }
+
+        public static DownloadsStore Load() => new();
 
         public void UpdateProgress(string id, long received, long? total) =>
             Update(id, d => d with { ReceivedBytes = received, TotalBytes = total });
@@ -43,16 +35,14 @@ namespace DorriRo.Storage
         public void Remove(string id)
         {
             _entries.RemoveAll(d => d.Id == id);
-            JsonFile.Write(FileName, _entries);
+            Save();
         }
 
         public void Clear()
         {
             _entries.Clear();
-            JsonFile.Write(FileName, _entries);
+            Save();
         }
-
-        public IReadOnlyList<DownloadEntry> All() => _entries.ToArray();
 
         /// <summary>
         /// Returns null when there is no entry with this id.
@@ -66,7 +56,7 @@ namespace DorriRo.Storage
             if (index < 0)
                 return;
             _entries[index] = change(_entries[index]);
-            JsonFile.Write(FileName, _entries);
+            Save();
         }
     }
 }

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace DorriRo.Storage
 {
     /// <summary>
@@ -10,27 +8,18 @@ namespace DorriRo.Storage
     /// <summary>
     /// История посещений, сохраняемая в history.json при каждом изменении.
     /// </summary>
-    public class HistoryStore
+    public class HistoryStore : JsonListStore<HistoryEntry>
     {
-        private const string FileName = "history.json";
-        private readonly List<HistoryEntry> _entries;
-
-        private HistoryStore(List<HistoryEntry> entries) => _entries = entries;
-
-        public static HistoryStore Load() => new(JsonFile.Read<List<HistoryEntry>>(FileName));
-
-        public void Add(HistoryEntry entry)
+        private HistoryStore() : base("history.json")
         {
-            _entries.Add(entry);
-            JsonFile.Write(FileName, _entries);
         }
 
-        public IReadOnlyList<HistoryEntry> All() => _entries.ToArray();
+        public static HistoryStore Load() => new();
 
         public void Clear()
         {
             _entries.Clear();
-            JsonFile.Write(FileName, _entries);
+            Save();
         }
     }
 }
