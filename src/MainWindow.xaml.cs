@@ -41,6 +41,11 @@ namespace DorriRo
         private bool _confirmDownloads = true;
         private CoreWebView2Environment _environment;
         /// <summary>
+        /// The environment's creation, started by the first tab and awaited by every tab, so tabs
+        /// opened before it finishes share one environment and one profile folder.
+        /// </summary>
+        private System.Threading.Tasks.Task<CoreWebView2Environment> _environmentCreation;
+        /// <summary>
         /// This is set only for incognito windows and is deleted when the window closes.
         /// </summary>
         private string _incognitoProfileFolder;
@@ -72,8 +77,19 @@ namespace DorriRo
                 : "lanmeza_shield.dll не найдена рядом с exe — блокировка недоступна (см. adblocker/README.md)";
 
             PreviewKeyDown += MainWindow_PreviewKeyDown;
-            // Closing the window removes the throwaway incognito profile.
-            Closed += (_, _) => CleanupIncognitoProfile();
+            // Closing the window removes the throwaway incognito profile. Its browser process holds
+            // the profile's files until it exits, which it does once the window's WebViews are
+            // closed, so the folder is deleted after that.
+            Closed += (_, _) =>
+            {
+                if (_isIncognito && _environment != null)
+                {
+                    _environment.BrowserProcessExited += (_, _) => CleanupIncognitoProfile();
+                    _tabs.ForEach(t => t.WebView.Dispose());
+                }
+                else
+                    CleanupIncognitoProfile();
+            };
         }
 
         private string BuildLocalUrl(string fileName)
@@ -151,11 +167,13 @@ namespace DorriRo
 
             // CoreWebView2 exists only after this await. Configuration must follow it, and Source
             // is set last so all handlers are attached before the first navigation.
-            var env = await GetOrCreateEnvironmentAsync();
+            var env = await (_environmentCreation ??= GetOrCreateEnvironmentAsync());
             await webView.EnsureCoreWebView2Async(env);
 
             ConfigureCoreWebView2(tab);
-            ShowTab(tab);
+            // A tab selected while this one initialized stays shown.
+            if (tab == _active)
+                ShowTab(tab);
             webView.Source = new Uri(url);
         }
 
