@@ -46,7 +46,8 @@ namespace DorriRo
         /// </summary>
         private System.Threading.Tasks.Task<CoreWebView2Environment> _environmentCreation;
         /// <summary>
-        /// This is set only for incognito windows and is deleted when the window closes.
+        /// This is set only for incognito windows and is deleted once the closed window's browser
+        /// process has exited.
         /// </summary>
         private string _incognitoProfileFolder;
         private BrowserTab _active;
@@ -123,7 +124,7 @@ namespace DorriRo
             if (_isIncognito)
             {
                 // A fresh GUID folder gives each incognito window an empty profile that no other
-                // window shares. It is deleted when the window closes.
+                // window shares. It is deleted after the window closes.
                 folder = Path.Combine(Path.GetTempPath(), "LanmezaIncognito_" + Guid.NewGuid().ToString("N"));
                 _incognitoProfileFolder = folder;
             }
