@@ -137,9 +137,9 @@ namespace DorriRo
 
             Directory.CreateDirectory(folder);
 
-            var settings1 = ShellSettings.Load();
+            var settings = ShellSettings.Load();
             var options = new CoreWebView2EnvironmentOptions();
-            string dnsArgs = settings1.BuildDnsOverHttpsArguments();
+            string dnsArgs = settings.BuildDnsOverHttpsArguments();
             // An empty result leaves browser arguments untouched and uses the system resolver.
             if (!string.IsNullOrEmpty(dnsArgs))
                 options.AdditionalBrowserArguments = dnsArgs;
@@ -487,11 +487,11 @@ namespace DorriRo
 
                 case "dns_settings_changed":
                 {
-                    var s = ShellSettings.Load();
+                    var settings = ShellSettings.Load();
                     // If the field is absent or null, the mode falls back to "system".
-                    s.DnsMode = doc.RootElement.TryGetProperty("dnsMode", out var m) ? m.GetString() ?? "system" : "system";
-                    s.DnsCustomTemplate = doc.RootElement.TryGetProperty("dnsCustomTemplate", out var c) ? c.GetString() ?? "" : "";
-                    s.Save();
+                    settings.DnsMode = doc.RootElement.TryGetProperty("dnsMode", out var m) ? m.GetString() ?? "system" : "system";
+                    settings.DnsCustomTemplate = doc.RootElement.TryGetProperty("dnsCustomTemplate", out var c) ? c.GetString() ?? "" : "";
+                    settings.Save();
                     // Применится только при следующем создании браузерного процесса WebView2 (Environment ещё живёт).
                     break;
                 }
