@@ -1,4 +1,3 @@
-using DorriRo;
 using System.Windows;
 
 namespace DorriRo 
